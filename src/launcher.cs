@@ -10,7 +10,7 @@ public class Launcher:Form{
  public Launcher(){
   Text="UO Insanity • Client updater 1.0.1";ClientSize=new Size(960,640);FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;BackColor=Color.FromArgb(12,17,28);ForeColor=Color.White;Font=new Font("Segoe UI",11);DoubleBuffered=true;
   root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"UOInsanity");Directory.CreateDirectory(root);
-  feed="https://203.0.113.10";
+  string feedFile=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"feed.txt");feed=File.Exists(feedFile)?File.ReadAllText(feedFile).Trim():"";
   art=Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"artwork.png"));Label title=new Label{Text="UO INSANITY",Font=new Font("Georgia",25,FontStyle.Bold),ForeColor=Color.FromArgb(238,213,156),Bounds=new Rectangle(30,403,880,45)};Controls.Add(title);
   status.SetBounds(32,458,890,28);status.Text=feed.Length==0?"Update address not configured":"Ready to check for updates";Controls.Add(status);
   detail.SetBounds(32,493,890,24);detail.ForeColor=Color.Silver;detail.Text="Signed releases • resumable downloads • choose Check for updates to begin";Controls.Add(detail);
