@@ -1,5 +1,5 @@
 # Runs the built Launcher.exe under Mono on the display that the README's test command opens (xvfb-run).
-import hashlib, json, os, shutil, signal, socket, subprocess, sys, time
+import hashlib, json, os, shutil, socket, subprocess, sys, time
 import pytest
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
@@ -104,5 +104,5 @@ def test_check_button_contacts_the_feed(feed, tmp_path):
             time.sleep(0.1)
         assert "GET /manifest" in log.read_text()
     finally:
-        os.kill(proc.pid, signal.SIGKILL)
+        proc.kill()
         proc.wait()
