@@ -109,11 +109,11 @@ public class Launcher:Form{
   ct.ThrowIfCancellationRequested();Report("Installing verified release","Preparing a separate version; keeping older versions…",98);
   // Each install gets a fresh GUID folder, so older versions stay untouched and File.Copy never
   // meets an existing file.
-  string versionsDir=Path.Combine(root,"versions");Directory.CreateDirectory(versionsDir);string temp=Path.Combine(versionsDir,manifest.Id+"-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(temp);
+  string versionsDir=Path.Combine(root,"versions");Directory.CreateDirectory(versionsDir);string version=Path.Combine(versionsDir,manifest.Id+"-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(version);
   foreach(Entry file in manifest.Files){
-   ct.ThrowIfCancellationRequested();string target=Path.Combine(temp,file.Path.Replace('/',Path.DirectorySeparatorChar));Directory.CreateDirectory(Path.GetDirectoryName(target));File.Copy(Path.Combine(cache,file.Hash),target);if(!Common.Valid(target,file))throw new Exception("Installed file verification failed.");
+   ct.ThrowIfCancellationRequested();string target=Path.Combine(version,file.Path.Replace('/',Path.DirectorySeparatorChar));Directory.CreateDirectory(Path.GetDirectoryName(target));File.Copy(Path.Combine(cache,file.Hash),target);if(!Common.Valid(target,file))throw new Exception("Installed file verification failed.");
   }
-  File.WriteAllText(Path.Combine(temp,"release.json"),Common.Json().Serialize(manifest));active=temp;
+  File.WriteAllText(Path.Combine(version,"release.json"),Common.Json().Serialize(manifest));active=version;
   // current.txt is switched last, through a temp file, so it only names a fully copied and checked
   // version. File.Replace needs an existing target, so the first install moves the file instead.
   string tmpRecord=record+".tmp";File.WriteAllText(tmpRecord,active);if(File.Exists(record))File.Replace(tmpRecord,record,record+"."+Guid.NewGuid().ToString("N")+".bak");else File.Move(tmpRecord,record);
